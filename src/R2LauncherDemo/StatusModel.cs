@@ -1,0 +1,8 @@
+using System.Drawing.Drawing2D;
+using System.Windows.Forms;
+
+namespace R2LauncherDemo {
+    enum St { Checking, Downloading, Verifying, Ready, Maintenance, NodesDown, UpdateFailed, Launching, InstallChoose, InstallDownloading, InstallExtracting }
+    enum PingMode { Normal, RegionDown, AllDown }
+    enum ButtonKind { Primary, Ghost, Danger }
+}
