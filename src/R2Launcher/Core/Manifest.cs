@@ -22,7 +22,7 @@ namespace R2Launcher.Core
         public string Fp;
 
         // ---- RFS 전용 ----
-        /// <summary>RFS 항목 목록 (이름, 파일 내 오프셋).</summary>
+        /// <summary>RFS 조각 목록 (조각 SHA-256, 조각 길이), 파일 안의 순서대로.</summary>
         public List<KeyValuePair<string, long>> Entries;
         /// <summary>중앙 디렉터리부터 파일 끝까지의 SHA-256.</summary>
         public string Tail;
@@ -56,8 +56,8 @@ namespace R2Launcher.Core
                 if (!string.IsNullOrEmpty(f.Fp)) d["fp"] = f.Fp;
                 if (f.IsRfs)
                 {
-                    // Each entry is written as a two-element array [name, offset], which Parse
-                    // reads back by index.
+                    // Each entry is written as a two-element array [part SHA-256, part length],
+                    // which Parse reads back by index.
                     d["entries"] = f.Entries.Select(e => (object)new object[] { e.Key, e.Value }).ToList();
                     d["tail"] = f.Tail;
                     d["tail_size"] = f.TailSize;

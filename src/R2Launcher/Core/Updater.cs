@@ -71,7 +71,7 @@ namespace R2Launcher.Core {
                     if (fi.Length == f.Size && UpToDate(f, full, fi)) continue;
                     if (f.IsRfs) {
                         try {
-                            var layout = Rfs.Read(full, strict: true);
+                            var layout = Rfs.Read(full, hash: true);
                             job.Local = new Dictionary<string, KeyValuePair<long, long>>();
                             // If a hash appears twice in the layout, the last range wins. Both
                             // ranges hold the same bytes.

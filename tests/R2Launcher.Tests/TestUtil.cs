@@ -1,0 +1,48 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using R2Launcher.Core;
+
+namespace R2Launcher.Tests;
+
+/// <summary>A temp folder removed after the test.</summary>
+sealed class TempDir : IDisposable
+{
+    public readonly string Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "r2t-" + Guid.NewGuid().ToString("N"));
+    public TempDir() { Directory.CreateDirectory(Path); }
+    public string this[string rel] { get { return System.IO.Path.Combine(Path, rel.Replace('/', System.IO.Path.DirectorySeparatorChar)); } }
+    public void Dispose() { try { Directory.Delete(Path, true); } catch { } }
+}
+
+static class Util
+{
+    public static byte[] Bytes(int n, int seed)
+    {
+        var b = new byte[n];
+        new Random(seed).NextBytes(b);
+        return b;
+    }
+
+    public static void Write(string path, byte[] data)
+    {
+        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
+        File.WriteAllBytes(path, data);
+    }
+
+    /// <summary>An .rfs (a stored zip) with the given entries, in order.</summary>
+    public static void Rfs(string path, params (string Name, byte[] Data)[] entries)
+    {
+        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
+        using (var z = new ZipArchive(File.Create(path), ZipArchiveMode.Create))
+            foreach (var e in entries)
+                using (var s = z.CreateEntry(e.Name, CompressionLevel.NoCompression).Open()) s.Write(e.Data, 0, e.Data.Length);
+    }
+
+    /// <summary>Puts data where a source serves the blob with this hash.</summary>
+    public static string Blob(string www, byte[] data)
+    {
+        string sha = Hash.Sha256(data);
+        Write(System.IO.Path.Combine(www, Manifest.BlobPath(sha)), data);
+        return sha;
+    }
+}
