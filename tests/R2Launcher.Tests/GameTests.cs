@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using R2Launcher.Core;
 using Xunit;
@@ -26,5 +27,16 @@ public class GameTests
         Game.WriteServer(t.Path, "relay.local", 7101);
         Game.WriteLanguage(t.Path, "ko");
         Assert.Equal(new[] { "videocard=1", "server=relay.local", "width=1024", "port=7101", "language=ko" }, File.ReadAllLines(t["R2.cfg"]));
+    }
+
+    [Fact]
+    public void LaunchStartsTheClientInItsFolderWithTheAccountAsOneArgument()
+    {
+        using var t = new TempDir();
+        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "R2Client.exe"), t["R2Client.exe"]);
+        Game.WriteServer(t.Path, "127.0.0.1", 7101);
+        using (var p = Game.Launch(t.Path, "tester01", "p w\"x\\", "R2Client.exe")) Assert.True(p.WaitForExit(20000));
+        var log = File.ReadAllText(t["R2Client.log"]);
+        Assert.Contains("args=[tester01|p w\"x\\] server=127.0.0.1 port=7101", log);
     }
 }
