@@ -41,6 +41,31 @@ public class SelfCheckTests
     }
 
     [Fact]
+    public void ClientImportingAMissingRuntimeDllFailsWithItsRuntimeFix()
+    {
+        using var t = new TempDir();
+        // R2Client.exe imports mscoree.dll; the name is swapped for one of the same length.
+        byte[] exe = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "R2Client.exe"));
+        byte[] from = System.Text.Encoding.ASCII.GetBytes("mscoree.dll"), to = System.Text.Encoding.ASCII.GetBytes("msvcr90.dll");
+        for (int i = 0; i + from.Length <= exe.Length; i++)
+            if (exe.Skip(i).Take(from.Length).SequenceEqual(from)) Array.Copy(to, 0, exe, i, to.Length);
+        File.WriteAllBytes(t["R2Client.exe"], exe);
+        var inp = Input(t.Path);
+        inp.SystemDllExists = d => d != "msvcr90.dll";
+        var issue = Assert.Single(SelfCheck.Run(inp));
+        Assert.Equal("E102 Fail msvcr90.dll", issue.ToString());
+        Assert.Equal(RuntimeKind.Vc2008, issue.Fix);
+    }
+
+    [Fact]
+    public void RuntimeOverrideUrlThatIsNotAllowedIsIgnored()
+    {
+        string pinned = RuntimePackage.For(RuntimeKind.Vc2015, null).Url;
+        foreach (var url in new[] { "http://aka.ms/vc.exe", "https://aka.ms.example.net/vc.exe", "not a url" })
+            Assert.Equal(pinned, RuntimePackage.For(RuntimeKind.Vc2015, new Dictionary<string, string> { { "vc2015", url } }).Url);
+    }
+
+    [Fact]
     public void OldWindowsFailsAndLowDiskOnlyWarns()
     {
         using var t = new TempDir();

@@ -29,13 +29,20 @@ static class Util
         File.WriteAllBytes(path, data);
     }
 
-    /// <summary>An .rfs (a stored zip) with the given entries, in order.</summary>
+    /// <summary>
+    /// An .rfs (a stored zip) with the given entries, in order. The entry time is fixed, so the
+    /// same entry gives the same part whenever the file is built.
+    /// </summary>
     public static void Rfs(string path, params (string Name, byte[] Data)[] entries)
     {
         Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
         using (var z = new ZipArchive(File.Create(path), ZipArchiveMode.Create))
             foreach (var e in entries)
-                using (var s = z.CreateEntry(e.Name, CompressionLevel.NoCompression).Open()) s.Write(e.Data, 0, e.Data.Length);
+            {
+                var entry = z.CreateEntry(e.Name, CompressionLevel.NoCompression);
+                entry.LastWriteTime = new DateTimeOffset(2026, 12, 1, 0, 0, 0, TimeSpan.Zero);
+                using (var s = entry.Open()) s.Write(e.Data, 0, e.Data.Length);
+            }
     }
 
     /// <summary>Puts data where a source serves the blob with this hash.</summary>

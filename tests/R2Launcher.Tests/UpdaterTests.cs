@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -89,6 +90,35 @@ public class UpdaterTests
         Assert.Equal(1, up.PendingFiles);
         up.Run(CancellationToken.None);
         Assert.Equal(File.ReadAllBytes(t["files/data.bin"]), File.ReadAllBytes(f));
+    }
+
+    [Fact]
+    public void CancelledDownloadResumesWithProgressThatNeverGoesBack()
+    {
+        using var t = new TempDir();
+        Util.Write(t["files/data.bin"], Util.Bytes(400000, 19));
+        var m = Publisher.Publish(t["files"], t["www"], "1");
+        using var http = new MiniHttp(t["www"]) { BytesPerSecond = 400000 };
+        var seen = new List<long>();
+        using var cts = new CancellationTokenSource();
+        var up = For(t["client"], m, http);
+        up.OnProgress = p => { if (p.Phase == Phase.Downloading) { seen.Add(p.Done); if (p.Done > 100000) cts.Cancel(); } };
+        up.Plan(cts.Token);
+        Assert.Throws<OperationCanceledException>(() => up.Run(cts.Token));
+        long paused = seen.Last(), served = http.Served;
+        seen.Clear();
+
+        // Run again as the engine does after a resume: a new Updater on the same folder.
+        up = For(t["client"], m, http);
+        up.OnProgress = p => { if (p.Phase == Phase.Downloading) seen.Add(p.Done); };
+        up.Plan(CancellationToken.None);
+        up.Run(CancellationToken.None);
+        // The first report may come before a worker has found the partial blob.
+        Assert.All(seen.Skip(1), d => Assert.InRange(d, paused, up.DownloadBytes));
+        Assert.Equal(seen.Skip(1).OrderBy(d => d), seen.Skip(1));
+        Assert.Equal(up.DownloadBytes, seen.Last());
+        Assert.True(http.Served - served < 400000);
+        Assert.Equal(File.ReadAllBytes(t["files/data.bin"]), File.ReadAllBytes(t["client/data.bin"]));
     }
 
     [Fact]

@@ -43,6 +43,8 @@ public sealed class Downloader
             long len = new FileInfo(path).Length;
             if (len == size && Hash.Sha256File(path) == sha) return;
             if (len >= size) File.Delete(path);
+            // Bytes of a partial file from an earlier run are reported once, as resumed progress.
+            else if (OnBytes != null) OnBytes(len);
         }
         Directory.CreateDirectory(Path.GetDirectoryName(path));
         Exception last = null;

@@ -14,9 +14,12 @@ public static class Game
     public static bool ClientRunning(string dir)
     {
         string root = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        int self = Process.GetCurrentProcess().Id;
         foreach (var p in Process.GetProcesses())
             using (p)
             {
+                // The launcher itself may lie in the client folder, so it is not counted.
+                if (p.Id == self) continue;
                 // Processes of other users or of a different bitness can't be read, and are skipped.
                 try { if (p.MainModule.FileName.StartsWith(root, StringComparison.OrdinalIgnoreCase)) return true; }
                 catch (Exception) { }
