@@ -90,6 +90,7 @@ namespace R2LauncherDemo {
         private int liveCount, liveCountAll, scanIndex;
         private long scanDone, scanTotal, liveDone, liveTotal, lastDone;
         private double lastSpeedAt;
+        private float chipRight = 12;   // right edge of the title bar's demo/live chip
         private System.Threading.CancellationTokenSource cts;
         /// <summary>
         /// Marshals work onto the UI thread without waiting for it. It is skipped once the form is
@@ -278,7 +279,7 @@ namespace R2LauncherDemo {
             acc.Box.Text = store.Last ?? "";
             pwd.Box.Text = store.Last == null ? "" : store.Password(store.Last) ?? "";
             rememberPwd.Checked = store.Last != null && store.HasPassword(store.Last);
-            InstallDir = LiveCfg.ClientDir;
+            InstallDir = settings.InstallDir = LiveCfg.ClientDir;
             // The demo nodes are dropped; live nodes come from the config in ApplyConfig.
             nodes.Items.Clear();
             RunEngine(false);
@@ -395,7 +396,7 @@ namespace R2LauncherDemo {
                         SetState(install ? St.InstallDownloading : St.Downloading);
                         // The speed baseline is reset to the start of the download, so the first
                         // LiveTick sample does not count bytes from earlier runs.
-                        liveTotal = need; liveDone = 0; lastDone = 0; lastSpeedAt = phase;
+                        liveTotal = need; liveDone = 0; lastDone = 0; lastSpeedAt = phase; speed = 0;
                         totalMB = need / 1048576.0; InstallGB = need / 1073741824.0;
                     });
                     up.Run(ct);
@@ -1152,7 +1153,7 @@ namespace R2LauncherDemo {
             string s = L.S(key);
             float w = g.MeasureString(s, f).Width + 32;
             PrepareLogo();
-            float x = (logoBase != null ? LogoX + logoBase.Width : 12) + 30;
+            float x = (logoBase != null ? LogoX + logoBase.Width : chipRight) + 30;
             RectangleF pill = new RectangleF(x, 9, w, 26);
             using (GraphicsPath gp = C.Round(pill, 13f)) {
                 using (SolidBrush b = new SolidBrush(Clr.Argb(150, 8, 5, 5))) g.FillPath(b, gp);
@@ -1191,6 +1192,7 @@ namespace R2LauncherDemo {
                 float tw = g.MeasureString(L.S("brand"), L.F(11f, true)).Width;
                 float pw = g.MeasureString(modeTag, tf).Width + 10;
                 RectangleF chip = new RectangleF(54 + tw + 6, 13, pw, 18);
+                chipRight = chip.Right;
                 using (GraphicsPath cp = C.Round(chip, 3f))
                     using (Pen bl = new Pen(Clr.Argb(120, C.Blue))) g.DrawPath(bl, cp);
                 C.Text(g, modeTag, tf, C.Blue, chip, StringAlignment.Center, StringAlignment.Center);
@@ -1303,7 +1305,7 @@ namespace R2LauncherDemo {
                 Font f = L.F(7.5f);
                 string s = L.S("heroSub");
                 float w = g.MeasureString(s, f).Width + 14;
-                RectangleF r = new RectangleF(632 - w, 58, w, 20);
+                RectangleF r = new RectangleF(632 - w, logoY - 2, w, 20);
                 using (GraphicsPath gp = C.Round(r, 10)) {
                     using (SolidBrush b = new SolidBrush(Clr.Argb(150, 8, 9, 12))) g.FillPath(b, gp);
                     using (Pen p = new Pen(Clr.Argb(80, 246, 214, 140)) { DashStyle = DashStyle.Dash }) g.DrawPath(p, gp);
@@ -1432,7 +1434,7 @@ namespace R2LauncherDemo {
             Color msgC = C.Dim;
             string msg;
             Node sel = nodes.Selected >= 0 ? nodes.Items[nodes.Selected] : null;
-            if (pinging && sel == null) msg = L.S("pickWait");
+            if (pinging && (sel == null || sel.Ping < 0)) msg = L.S("pickWait");
             else if (sel == null) { msg = L.S("pickNone"); msgC = C.Bad; }
             else if (pingMode == PingMode.RegionDown && sel.Tag == "tagMain") { msg = L.S("pickFallback"); msgC = C.Warn; }
             else msg = L.S(manualPick ? "pickManual" : "pickAuto", L.S(sel.Key), sel.Ping);
@@ -1522,7 +1524,7 @@ namespace R2LauncherDemo {
                         break;
                     }
                 default: title = L.S("stLaunching"); frac = -1; col = C.Good;
-                    file = nodes.Selected >= 0 ? L.S("pickAuto", L.S(nodes.Items[nodes.Selected].Key), nodes.Items[nodes.Selected].Ping) : null;
+                    file = nodes.Selected >= 0 ? L.S(manualPick ? "pickManual" : "pickAuto", L.S(nodes.Items[nodes.Selected].Key), nodes.Items[nodes.Selected].Ping) : null;
                     break;
             }
 
