@@ -45,11 +45,10 @@ public class SelfCheckTests
     {
         using var t = new TempDir();
         // R2Client.exe imports mscoree.dll; the name is swapped for one of the same length.
-        byte[] exe = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "R2Client.exe"));
-        byte[] from = System.Text.Encoding.ASCII.GetBytes("mscoree.dll"), to = System.Text.Encoding.ASCII.GetBytes("msvcr90.dll");
-        for (int i = 0; i + from.Length <= exe.Length; i++)
-            if (exe.Skip(i).Take(from.Length).SequenceEqual(from)) Array.Copy(to, 0, exe, i, to.Length);
-        File.WriteAllBytes(t["R2Client.exe"], exe);
+        // Latin-1 maps every byte to one char and back, so only the name changes.
+        var latin1 = System.Text.Encoding.GetEncoding("ISO-8859-1");
+        string exe = latin1.GetString(File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "R2Client.exe")));
+        File.WriteAllBytes(t["R2Client.exe"], latin1.GetBytes(exe.Replace("mscoree.dll", "msvcr90.dll")));
         var inp = Input(t.Path);
         inp.SystemDllExists = d => d != "msvcr90.dll";
         var issue = Assert.Single(SelfCheck.Run(inp));

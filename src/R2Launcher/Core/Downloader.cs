@@ -26,7 +26,7 @@ public sealed class Downloader
     public List<Source> Sources = new List<Source>();
     public long SpeedLimit;                 // bytes/s over all threads, 0 = none
     public string UserAgent = "R2Launcher/0.2";
-    public Action<long> OnBytes;            // each written chunk
+    public Action<long> OnBytes;            // each written chunk, and once the bytes of a partial file resumed
     public Action<Source, Source, string> OnSourceSwitch;   // from, to, reason
 
     const int Tries = 3;
