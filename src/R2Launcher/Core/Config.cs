@@ -52,8 +52,7 @@ public sealed class LauncherConfig
         foreach (var n in List(root, "news"))
         {
             var item = new NewsItem { Tag = Str(n, "tag"), Date = Str(n, "date"), Url = Str(n, "url") };
-            if (n.TryGetValue("title", out var t) && t is Dictionary<string, object>)
-                foreach (var kv in (Dictionary<string, object>)t) item.Title[kv.Key] = kv.Value as string;
+            Map(n, "title", item.Title);
             c.News.Add(item);
         }
         Map(root, "links", c.Links);
@@ -61,7 +60,7 @@ public sealed class LauncherConfig
         return c;
     }
 
-    static string Str(Dictionary<string, object> d, string key) { return d.TryGetValue(key, out var v) ? v as string : null; }
+    internal static string Str(Dictionary<string, object> d, string key) { return d.TryGetValue(key, out var v) ? v as string : null; }
 
     static IEnumerable<Dictionary<string, object>> List(Dictionary<string, object> d, string key)
     {

@@ -26,9 +26,9 @@ public static class News
         foreach (Dictionary<string, object> d in (object[])Manifest.Json().DeserializeObject(Encoding.UTF8.GetString(data).TrimStart('\uFEFF')))
         {
             if (list.Count >= max) break;
-            var n = new NewsItem { Tag = Str(d, "tag"), Date = Str(d, "date"), Url = Str(d, "url") };
+            var n = new NewsItem { Tag = LauncherConfig.Str(d, "tag"), Date = LauncherConfig.Str(d, "date"), Url = LauncherConfig.Str(d, "url") };
             if (Array.IndexOf(Tags, n.Tag) < 0) n.Tag = "tagInfo";
-            n.Title[lang] = Str(d, "title") ?? "";
+            n.Title[lang] = LauncherConfig.Str(d, "title") ?? "";
             // A relative link is taken as relative to the feed.
             Uri u;
             if (n.Url != null && Uri.TryCreate(new Uri(url), n.Url, out u)) n.Url = u.AbsoluteUri;
@@ -36,6 +36,4 @@ public static class News
         }
         return list;
     }
-
-    static string Str(Dictionary<string, object> d, string key) { object v; return d.TryGetValue(key, out v) ? v as string : null; }
 }
