@@ -10,7 +10,7 @@ namespace R2Launcher.Tests;
 
 public class DownloaderTests
 {
-    static Downloader For(params MiniHttp[] servers)
+    internal static Downloader For(params MiniHttp[] servers)
     {
         var d = new Downloader();
         for (int i = 0; i < servers.Length; i++) d.Sources.Add(new Source { Id = "s" + i, Base = servers[i].Url });

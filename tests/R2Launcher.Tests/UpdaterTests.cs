@@ -18,9 +18,7 @@ public class UpdaterTests
 
     static Updater For(string clientDir, Manifest m, params MiniHttp[] servers)
     {
-        var d = new Downloader();
-        foreach (var s in servers) d.Sources.Add(new Source { Id = "s" + s.Port, Base = s.Url });
-        return new Updater(clientDir, m, d);
+        return new Updater(clientDir, m, DownloaderTests.For(servers));
     }
 
     [Fact]
