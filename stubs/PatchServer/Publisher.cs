@@ -15,7 +15,7 @@ public static class Publisher
     public static Manifest Publish(string filesDir, string wwwDir, string version)
     {
         var m = new Manifest { Version = version };
-        string root = Path.GetFullPath(filesDir);
+        string root = Path.GetFullPath(filesDir).TrimEnd(Path.DirectorySeparatorChar);
         foreach (var full in Directory.GetFiles(root, "*", SearchOption.AllDirectories).OrderBy(p => p, System.StringComparer.Ordinal))
         {
             var f = new ManifestFile

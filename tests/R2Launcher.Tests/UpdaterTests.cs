@@ -30,7 +30,8 @@ public class UpdaterTests
         var m = Publisher.Publish(t["files"], t["www"], "1");
         using var http = new MiniHttp(t["www"]);
 
-        var up = For(t["client"], m, http);
+        // A client folder given with a trailing separator, as GetFullPath keeps it.
+        var up = For(t["client"] + Path.DirectorySeparatorChar, m, http);
         up.Plan(CancellationToken.None);
         Assert.Equal(2, up.PendingFiles);
         up.Run(CancellationToken.None);

@@ -80,7 +80,7 @@ namespace R2Launcher.Core
                         }
                     var full = Path.GetFullPath(Path.Combine(root, path.Replace('/', Path.DirectorySeparatorChar)));
                     // Paths that resolve outside root, or to no file, get a 404.
-                    if (!full.StartsWith(root) || !File.Exists(full))
+                    if (!full.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar) || !File.Exists(full))
                     {
                         // Every response closes the connection, so each connection serves one
                         // request.

@@ -59,7 +59,8 @@ public static class MsSignature
         if (!File.Exists(path)) return false;
         // 1) OS Authenticode chain/trust check.
         var fi = new FileInfoT { cbStruct = (uint)Marshal.SizeOf(typeof(FileInfoT)), path = path };
-        // Both unmanaged buffers are released in the finally block, including on the early return.
+        // Both unmanaged buffers, and the path string copied into the first, are released in the
+        // finally block, including on the early return.
         var fiPtr = Marshal.AllocHGlobal(Marshal.SizeOf(fi));
         IntPtr dataPtr = IntPtr.Zero;
         try
@@ -84,6 +85,7 @@ public static class MsSignature
         }
         finally
         {
+            Marshal.DestroyStructure(fiPtr, typeof(FileInfoT));
             Marshal.FreeHGlobal(fiPtr);
             if (dataPtr != IntPtr.Zero) Marshal.FreeHGlobal(dataPtr);
         }

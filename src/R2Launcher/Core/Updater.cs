@@ -39,6 +39,8 @@ namespace R2Launcher.Core {
 
         public Updater(string clientDir, Manifest m, Downloader d) {
             root = Path.GetFullPath(clientDir); manifest = m; dl = d;
+            // A trailing separator is dropped, except from a drive or file-system root.
+            if (root != Path.GetPathRoot(root)) root = root.TrimEnd(Path.DirectorySeparatorChar);
             work = Path.Combine(root, ".r2update");
         }
 
@@ -54,9 +56,10 @@ namespace R2Launcher.Core {
                 ct.ThrowIfCancellationRequested();
                 Report(Phase.Scanning, f.Path, at, total, sc++, manifest.Files.Count);
                 at += f.Size;
-                string full = Path.Combine(root, f.Path.Replace('/', Path.DirectorySeparatorChar));
+                string full = Path.GetFullPath(Path.Combine(root, f.Path.Replace('/', Path.DirectorySeparatorChar)));
                 // The trailing separator stops a sibling folder such as root + "x" from passing. A
-                // rooted manifest path comes back from Path.Combine unchanged and fails here.
+                // rooted manifest path, or one whose ".." segments climb out, resolves outside root
+                // and fails here.
                 if (!full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                     throw new InvalidDataException("path escapes client dir: " + f.Path);
                 var job = new Job { F = f, Full = full };
