@@ -516,7 +516,7 @@ namespace R2LauncherDemo {
                 // Fallback mode needs more than one relay, every relay other than the fallback
                 // unreachable, and the fallback itself answering. With a single relay it is
                 // reported as all-down instead.
-                bool fallback = relays.Count > 1 && relays.Where(r => r.Id != c.Fallback).All(r => ms[r.Id] < 0) && c.Fallback != null && ms.ContainsKey(c.Fallback) && ms[c.Fallback] >= 0;
+                bool fallback = relays.Count > 1 && relays.Where(r => r.Id != c.Fallback).All(r => !ms.ContainsKey(r.Id) || ms[r.Id] < 0) && c.Fallback != null && ms.ContainsKey(c.Fallback) && ms[c.Fallback] >= 0;
                 pingMode = fallback ? PingMode.RegionDown : nodes.Items.All(n => n.Ping < 0) ? PingMode.AllDown : PingMode.Normal;
                 if (fallback) ShowToast(L.S("stFallback"));
                 // A manual pick survives a re-ping only while that node still answers. Otherwise
@@ -1340,7 +1340,7 @@ namespace R2LauncherDemo {
                     bl.InterpolationColors = new ColorBlend { Colors = new[] { Clr.Argb(0, 255, 255, 255), Clr.Argb(150, 255, 255, 255), Clr.Argb(0, 255, 255, 255) }, Positions = new[] { 0f, .5f, 1f } };
                     g.FillRectangle(bl, band);
                 }
-                g.Clip = saved;
+                g.Clip = saved; saved.Dispose();
             }
         }
 
@@ -1404,7 +1404,7 @@ namespace R2LauncherDemo {
                 if (C.PanelImage != null) { // 预先缩放、压暗过
                     Region saved = g.Clip; g.SetClip(p, CombineMode.Intersect);
                     g.DrawImageUnscaled(C.PanelImage, r.X, r.Y);
-                    g.Clip = saved;
+                    g.Clip = saved; saved.Dispose();
                 }
                 using (Pen e = new Pen(C.PanelEdge)) g.DrawPath(e, p);
             }
@@ -1579,7 +1579,7 @@ namespace R2LauncherDemo {
                         RectangleF sb = new RectangleF(fill.X + ssx, fill.Y, 80, fill.Height);
                         using (LinearGradientBrush slg = new LinearGradientBrush(sb, Color.Transparent, Color.Transparent, 0f)) {
                             slg.InterpolationColors = new ColorBlend { Colors = new[] { Clr.Argb(0, 255, 255, 255), Clr.Argb(110, 255, 255, 255), Clr.Argb(0, 255, 255, 255) }, Positions = new[] { 0f, .5f, 1f } };
-                            Region saved = g.Clip; g.SetClip(fp); g.FillRectangle(slg, sb); g.Clip = saved;
+                            Region saved = g.Clip; g.SetClip(fp); g.FillRectangle(slg, sb); g.Clip = saved; saved.Dispose();
                         }
                     }
                 }
@@ -1598,7 +1598,7 @@ namespace R2LauncherDemo {
                 Rectangle b = start.Bounds;
                 Region saved = g.Clip; g.SetClip(new Rectangle(0, HeroBottom + 1, W, H - HeroBottom - 2));
                 Art.Glow(g, b.X - 30, b.Y - 22, b.Width + 60, b.Height + 44, Clr.Argb((int)(70 + 90 * breathe), 255, 190, 90));
-                g.Clip = saved;
+                g.Clip = saved; saved.Dispose();
             }
             if (start.Skin == null)
                 Corners(g, new RectangleF(start.Left - 5, start.Top - 5, start.Width + 10, start.Height + 10), Clr.Argb(start.Enabled ? 220 : 90, 222, 176, 92), 10f);

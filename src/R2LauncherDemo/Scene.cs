@@ -28,7 +28,7 @@ namespace R2LauncherDemo {
         public void Draw(Graphics g, int top, double t) {
             if (back == null) Build();
             // The caller's clip is saved here and restored at the end, so painting stays inside
-            // this scene's band.
+            // this scene's band. The saved copy is disposed once restored.
             Region clip = g.Clip;
             g.SetClip(new Rectangle(0, top, w, h));
             g.DrawImageUnscaled(back, 0, top);
@@ -40,7 +40,7 @@ namespace R2LauncherDemo {
             g.DrawImageUnscaled(front, 0, top);
             // Embers only rise over the left 660 px and at most 470 px high.
             embers.Draw(g, new Rectangle(0, top, 660, Math.Min(h, 470)), t);
-            g.Clip = clip;
+            g.Clip = clip; clip.Dispose();
         }
 
         private static void Scroll(Graphics g, Bitmap b, int y, double off) {
@@ -198,7 +198,7 @@ namespace R2LauncherDemo {
             }
 
             smokeA = SmokeLayer(1600, h, 21, 150, Clr.Argb(150, 40, 30));
-            smokeB = SmokeLayer(1400, h - 80, 33, 90, Clr.Argb(120, 30, 26));
+            smokeB = SmokeLayer(1440, h - 80, 33, 90, Clr.Argb(120, 30, 26));
         }
 
         private static Bitmap SmokeLayer(int sw, int sh, int seed, int maxAlpha, Color c) {

@@ -149,8 +149,9 @@ namespace R2LauncherDemo
                     // The detail text uses the title key with "d" appended and the same arguments.
                     C.Wrap(g, L.S(it.Key + "d", it.Args), L.F(8.5f, false), C.Dim, new RectangleF(row.X + 72, row.Y + 34, tw, row.Height - 38));
                 }
-                // Only four rows fit; the rest are summarised as a count.
-                if (issues.Count > 4)
+                // Only four rows fit; the rest are summarised as a count, which gives way to the note
+                // while one is shown, since both use the strip under the rows.
+                if (issues.Count > 4 && note == null)
                     C.Text(g, L.S("chkMore", issues.Count - 4), L.F(8.5f, false), C.Dim, new RectangleF(24, FH - 94, FW - 48, 18), StringAlignment.Near, StringAlignment.Center);
                 if (note != null) C.Wrap(g, note, L.F(9f, false), C.GoldLight, new RectangleF(24, FH - 104, FW - 48, 40));
 
