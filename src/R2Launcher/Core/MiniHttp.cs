@@ -24,7 +24,9 @@ namespace R2Launcher.Core
 
         public MiniHttp(string rootDir, int port = 0, IPAddress bind = null)
         {
-            root = Path.GetFullPath(rootDir);
+            // Root ends in exactly one separator, so a sibling folder whose name begins with root's
+            // fails the prefix check on requests.
+            root = Path.GetFullPath(rootDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             listener = new TcpListener(bind ?? IPAddress.Loopback, port);
             // When bound to any address, Url still points at loopback so local clients can reach
             // it.
@@ -80,7 +82,7 @@ namespace R2Launcher.Core
                         }
                     var full = Path.GetFullPath(Path.Combine(root, path.Replace('/', Path.DirectorySeparatorChar)));
                     // Paths that resolve outside root, or to no file, get a 404.
-                    if (!full.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar) || !File.Exists(full))
+                    if (!full.StartsWith(root) || !File.Exists(full))
                     {
                         // Every response closes the connection, so each connection serves one
                         // request.
