@@ -25,11 +25,11 @@ public static class Diagnostics
         using (var fs = new FileStream(zip, FileMode.CreateNew))
         using (var z = new ZipArchive(fs, ZipArchiveMode.Create))
         {
-            var rept = new StringBuilder();
-            foreach (var i in issues) rept.AppendLine(i.ToString());
+            var report = new StringBuilder();
+            foreach (var i in issues) report.AppendLine(i.ToString());
             // An empty issue list still writes an explicit line, so the file is never blank.
-            if (rept.Length == 0) rept.AppendLine("all checks passed");
-            Put(z, "selfcheck.txt", Scrub(rept.ToString()));
+            if (report.Length == 0) report.AppendLine("all checks passed");
+            Put(z, "selfcheck.txt", Scrub(report.ToString()));
             var s = new StringBuilder();
             foreach (var kv in info) s.AppendLine(kv.Key + ": " + kv.Value);
             Put(z, "system.txt", Scrub(s.ToString()));

@@ -106,22 +106,22 @@ namespace R2Launcher.Core
                         var buf = new byte[16 * 1024];
                         long sent = 0;
                         var sw = System.Diagnostics.Stopwatch.StartNew();
-                        int r2;
-                        while ((r2 = f.Read(buf, 0, buf.Length)) > 0)
+                        int read;
+                        while ((read = f.Read(buf, 0, buf.Length)) > 0)
                         {
                             // Headers announce the full length, but only CutAfterBytes body bytes
                             // are sent before closing. For example, with 40000 and 16 KiB reads,
                             // 32768 bytes go out, then 7232, then the close.
-                            if (CutAfterBytes > 0 && sent + r2 > CutAfterBytes)
+                            if (CutAfterBytes > 0 && sent + read > CutAfterBytes)
                             {
                                 s.Write(buf, 0, (int)Math.Max(0, CutAfterBytes - sent));
                                 return;
                             }
-                            s.Write(buf, 0, r2);
-                            sent += r2;
+                            s.Write(buf, 0, read);
+                            sent += read;
                             // Connections run on their own threads, so the shared total is updated
                             // atomically. Bytes from the cut-off write are not counted.
-                            Interlocked.Add(ref Served, r2);
+                            Interlocked.Add(ref Served, read);
                             if (BytesPerSecond > 0)
                             {
                                 // This is when `sent` bytes are due at the target rate, and the

@@ -38,8 +38,8 @@ public static class Pe
         long dirBase = opt + (magic == 0x20b ? 112 : 96);
         f.Position = dirBase + 1 * 8;                                           // directory[1] = imports
         uint impRva = r.ReadUInt32();
-        f.Position = dirBase + 13 * 8 + 0;                                      // directory[13] = delay imports
-        uint bndRva = r.ReadUInt32();
+        f.Position = dirBase + 13 * 8;                                          // directory[13] = delay imports
+        uint delayRva = r.ReadUInt32();
         long sections = opt + optSize;
         var secs = new List<uint[]>();                                          // va, virtSize, rawPtr, rawSize
         // The cap of 96 bounds the work when the section count in a malformed header is garbage.
@@ -84,9 +84,9 @@ public static class Pe
                 if (!string.IsNullOrEmpty(n)) names.Add(n);
             }
         }
-        if (bndRva != 0)
+        if (delayRva != 0)
         {
-            long d = off(bndRva);
+            long d = off(delayRva);
             for (int i = 0; d >= 0 && i < 1024; i++)
             {
                 // This table is read as 32-byte entries with the name RVA at offset 4.

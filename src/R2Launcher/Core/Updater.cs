@@ -51,10 +51,10 @@ namespace R2Launcher.Core {
             // The scan cache is read again on each Plan, so changes made on disk between runs are
             // picked up.
             jobs.Clear(); Missing.Clear(); LoadCache();
-            int sc = 0; long total = manifest.Files.Sum(x => x.Size), at = 0;
+            int index = 0; long total = manifest.Files.Sum(x => x.Size), at = 0;
             foreach (var f in manifest.Files) {
                 ct.ThrowIfCancellationRequested();
-                Report(Phase.Scanning, f.Path, at, total, sc++, manifest.Files.Count);
+                Report(Phase.Scanning, f.Path, at, total, index++, manifest.Files.Count);
                 at += f.Size;
                 string full = Path.GetFullPath(Path.Combine(root, f.Path.Replace('/', Path.DirectorySeparatorChar)));
                 // The trailing separator stops a sibling folder such as root + "x" from passing. A
