@@ -8,9 +8,9 @@ namespace R2LauncherDemo
     /// </summary>
     static class Clr
     {
-        static int B(int v) { return v < 0 ? 0 : v > 255 ? 255 : v; }
-        public static Color Argb(int a, int r, int g, int b) { return Color.FromArgb(B(a), B(r), B(g), B(b)); }
-        public static Color Argb(int r, int g, int b) { return Color.FromArgb(255, B(r), B(g), B(b)); }
-        public static Color Argb(int a, Color c) { return Color.FromArgb(B(a), c.R, c.G, c.B); }
+        static int Clamp(int v) { return v < 0 ? 0 : v > 255 ? 255 : v; }
+        public static Color Argb(int a, int r, int g, int b) { return Color.FromArgb(Clamp(a), Clamp(r), Clamp(g), Clamp(b)); }
+        public static Color Argb(int r, int g, int b) { return Color.FromArgb(255, Clamp(r), Clamp(g), Clamp(b)); }
+        public static Color Argb(int a, Color c) { return Color.FromArgb(Clamp(a), c.R, c.G, c.B); }
     }
 }

@@ -668,17 +668,17 @@ namespace R2LauncherDemo {
         }
 
         // 公告 / 校验条目：演示数据或实际数据
-        private int NCount { get { return !Live ? 4 : Math.Min(4, liveNews.Count); } }
-        private string NTag(int i) { return !Live ? Notices[i, 0] : liveNews[i][0]; }
-        private string NTitle(int i) { return !Live ? L.S(Notices[i, 1]) : liveNews[i][1]; }
-        private string NDate(int i) { return !Live ? Notices[i, 2] : liveNews[i][2]; }
+        private int NoticeCount { get { return !Live ? 4 : Math.Min(4, liveNews.Count); } }
+        private string NoticeTag(int i) { return !Live ? Notices[i, 0] : liveNews[i][0]; }
+        private string NoticeTitle(int i) { return !Live ? L.S(Notices[i, 1]) : liveNews[i][1]; }
+        private string NoticeDate(int i) { return !Live ? Notices[i, 2] : liveNews[i][2]; }
         /// <summary>
-        /// The count is at least 1, because Verifying divides by it and uses VCount - 1 as an
+        /// The count is at least 1, because Verifying divides by it and uses VerifyCount - 1 as an
         /// index.
         /// </summary>
-        private int VCount { get { return !Live ? PatchFiles.Length : Math.Max(1, liveCount); } }
-        private int VCountAll { get { return !Live ? PatchFiles.Length : liveCountAll; } }
-        private string VName(int i) { return !Live ? PatchFiles[i] : liveFile ?? ""; }
+        private int VerifyCount { get { return !Live ? PatchFiles.Length : Math.Max(1, liveCount); } }
+        private int VerifyCountAll { get { return !Live ? PatchFiles.Length : liveCountAll; } }
+        private string VerifyName(int i) { return !Live ? PatchFiles[i] : liveFile ?? ""; }
         private string SourceName() { return !Live ? L.S(Sources()[srcIdx]) : liveSource ?? ""; }
 
         private static bool FullBg { get { return !string.IsNullOrEmpty(Scene.BackgroundFile) && File.Exists(Scene.BackgroundFile); } }
@@ -1371,9 +1371,9 @@ namespace R2LauncherDemo {
             HotButton(g, more, "more", () => OpenLink("news"), (gg, r, hov) => C.Text(gg, L.S("more"), L.F(9f), hov ? C.GoldLight : C.Dim, r, StringAlignment.Far, StringAlignment.Center));
             using (Pen p = new Pen(Clr.Argb(50, 255, 255, 255))) g.DrawLine(p, a.X + 14, a.Y + 42, a.Right - 14, a.Y + 42);
 
-            for (int i = 0; i < NCount; i++) {
+            for (int i = 0; i < NoticeCount; i++) {
                 Rectangle r = new Rectangle(a.X + 8, a.Y + 48 + i * 31, a.Width - 16, 30);
-                int ni = i; string tagKey = NTag(i);
+                int ni = i; string tagKey = NoticeTag(i);
                 Color tc = tagKey == "tagMaint" ? C.Warn : tagKey == "tagUpdate" ? C.Blue : tagKey == "tagEvent" ? C.Good : C.Gold;
                 HotButton(g, r, "n" + i, () => OpenNews(ni), (gg, rr, hov) => {
                     if (hov) using (GraphicsPath p = C.Round(rr, 4f)) using (SolidBrush b = new SolidBrush(Clr.Argb(18, 255, 255, 255))) gg.FillPath(b, p);
@@ -1385,8 +1385,8 @@ namespace R2LauncherDemo {
                         using (Pen e = new Pen(Clr.Argb(150, tc))) gg.DrawPath(e, p);
                     }
                     C.Text(gg, L.S(tagKey), tagF, tc, tag, StringAlignment.Center, StringAlignment.Center);
-                    C.Text(gg, NTitle(ni), L.F(9.5f), hov ? C.GoldLight : C.Ink, new RectangleF(tag.Right + 10, rr.Y, rr.Right - tag.Right - 64, rr.Height), StringAlignment.Near, StringAlignment.Center);
-                    C.Text(gg, NDate(ni), L.FixedF(2, 8.5f), C.Faint, new RectangleF(rr.Right - 52, rr.Y, 46, rr.Height), StringAlignment.Far, StringAlignment.Center);
+                    C.Text(gg, NoticeTitle(ni), L.F(9.5f), hov ? C.GoldLight : C.Ink, new RectangleF(tag.Right + 10, rr.Y, rr.Right - tag.Right - 64, rr.Height), StringAlignment.Near, StringAlignment.Center);
+                    C.Text(gg, NoticeDate(ni), L.FixedF(2, 8.5f), C.Faint, new RectangleF(rr.Right - 52, rr.Y, 46, rr.Height), StringAlignment.Far, StringAlignment.Center);
                 });
             }
         }
@@ -1473,15 +1473,15 @@ namespace R2LauncherDemo {
                         break;
                     }
                 case St.Verifying: {
-                        int i = Math.Min(VCount - 1, (int)verifyIdx);
-                        frac = (float)(verifyIdx / VCount); title = L.S("stVerifying"); pct = (frac * 100).ToString("0") + "%";
-                        file = L.S("file") + "  " + VName(i) + "     SHA-256     " + L.S("files", (i + 1), VCount);
+                        int i = Math.Min(VerifyCount - 1, (int)verifyIdx);
+                        frac = (float)(verifyIdx / VerifyCount); title = L.S("stVerifying"); pct = (frac * 100).ToString("0") + "%";
+                        file = L.S("file") + "  " + VerifyName(i) + "     SHA-256     " + L.S("files", (i + 1), VerifyCount);
                         col = C.Blue;
                         break;
                     }
                 case St.Ready:
                     title = L.S("stReady"); frac = 1f; pct = "100%"; col = C.Gold; titC = C.GoldLight;
-                    file = L.S("allOk", VCountAll) + "  ·  " + ToVer;
+                    file = L.S("allOk", VerifyCountAll) + "  ·  " + ToVer;
                     break;
                 case St.Maintenance:
                     title = L.S("stMaint", "12:00"); frac = 1f; pct = "100%"; col = titC = C.Warn;
@@ -1702,8 +1702,8 @@ namespace R2LauncherDemo {
             DrawIcon(g, fail ? "x" : "warn", new RectangleF(20, y + 11, 22, 22), fail ? Clr.Argb(255, 200, 190) : C.GoldLight);
             var first = issues[0];
             // Only issues of the level the banner shows are counted.
-            int fails = issues.Count(i => i.Level == (fail ? R2Launcher.Core.CheckLevel.Fail : R2Launcher.Core.CheckLevel.Warn));
-            C.TextS(g, L.S(fail ? "chkBannerFail" : "chkBannerWarn", fails),
+            int count = issues.Count(i => i.Level == (fail ? R2Launcher.Core.CheckLevel.Fail : R2Launcher.Core.CheckLevel.Warn));
+            C.TextS(g, L.S(fail ? "chkBannerFail" : "chkBannerWarn", count),
                     L.F(10.5f, true), Color.White, new RectangleF(52, y + 2, 440, 22), StringAlignment.Near, StringAlignment.Center);
             C.TextS(g, first.Code + "  " + L.S(first.Key),
                     L.F(8.5f), Clr.Argb(250, 232, 210), new RectangleF(52, y + 22, 440, 18), StringAlignment.Near, StringAlignment.Center);

@@ -106,15 +106,14 @@ namespace R2LauncherDemo {
                         x = Math.Min(0, Math.Max(700.0f - dw, x));
                         y = Math.Min(0, Math.Max(h - dh, y));
                         g.DrawImage(src, x, y, dw, dh);
-                        using (SolidBrush dim2 = new SolidBrush(Clr.Argb(dim, 20, 6, 4))) g.FillRectangle(dim2, 0, 0, w, h);
+                        using (SolidBrush shade = new SolidBrush(Clr.Argb(dim, 20, 6, 4))) g.FillRectangle(shade, 0, 0, w, h);
                     }
                 }
                 front = new Bitmap(w, h, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
                 using (Graphics g = Graphics.FromImage(front)) {
-                    // This value is the alpha of the bottom fade: light on tall windows, nearly
-                    // opaque on compact ones.
-                    int bandH = h >= 560 ? 120 : 235;
-                    Grad(g, new RectangleF(0, h - 200, w, 200), 90, Clr.Argb(0, 5, 4, 4), Clr.Argb(bandH, 5, 4, 4));
+                    // The bottom fade is light on tall windows and nearly opaque on compact ones.
+                    int fadeAlpha = h >= 560 ? 120 : 235;
+                    Grad(g, new RectangleF(0, h - 200, w, 200), 90, Clr.Argb(0, 5, 4, 4), Clr.Argb(fadeAlpha, 5, 4, 4));
                     if (h < 560) {
                         // compact window: fade into a solid panel on the right
                         Grad(g, new RectangleF(620, 0, 82, h), 0, Clr.Argb(0, 8, 5, 5), Clr.Argb(255, 8, 5, 5));
@@ -159,10 +158,10 @@ namespace R2LauncherDemo {
                 Random rr = new Random(7);
                 for (int k = 0; k < 6; k++) {
                     float x = 330 + k * 34 + rr.Next(-8, 8);
-                    PointF[] hill = { new PointF(x, 0), new PointF(x + 10, 0),
+                    PointF[] shaft = { new PointF(x, 0), new PointF(x + 10, 0),
                         new PointF(x + 170, h), new PointF(x + 110, h) };
                     using (LinearGradientBrush hb = new LinearGradientBrush(new RectangleF(0, 0, 10, h),
-                        Clr.Argb(22 + rr.Next(14), 255, 200, 120), Clr.Argb(0, 255, 200, 120), 90)) g.FillPolygon(hb, hill);
+                        Clr.Argb(22 + rr.Next(14), 255, 200, 120), Clr.Argb(0, 255, 200, 120), 90)) g.FillPolygon(hb, shaft);
                 }
                 SealStatic(g, Seal.X, Seal.Y);
                 PointF[] midRidge = Mountains(g, h * 0.64f, 60, new Random(4),
