@@ -50,7 +50,7 @@ namespace R2LauncherDemo {
         /// The scene covers the whole window when a background image file exists. Otherwise it
         /// starts under the title bar and is HeroBottom - TitleH = 464 px high.
         /// </summary>
-        private readonly Scene scene = FullBg ? new Scene(960, H) : new Scene(960, HeroBottom - TitleH);
+        private readonly Scene scene = FullBg ? new Scene(W, H) : new Scene(W, HeroBottom - TitleH);
 
         private double InstallGB = 6.2, NeedGB = 12.5, FreeGB = 186;
         private string InstallDir = "D:\\Games\\R2";
@@ -230,7 +230,7 @@ namespace R2LauncherDemo {
 
             start.Bounds = new Rectangle(710, 508, 236, 74);
             start.FontSize = 15f;
-            start.BackColorUnder = Clr.Argb(12, 8, 8);
+            start.BackColorUnder = C.Bg;
             Controls.AddRange(new Control[] { acc, pwd, remember, rememberPwd, retest, routeBox, auto, start });
 
             nodes.Items.Add(new Node { Key = "nodeHK", Base = 38 });
@@ -259,7 +259,7 @@ namespace R2LauncherDemo {
             // bottom bar.
             C.UnderPainter = (g, c) => {
                 Rectangle b = c.Bounds;
-                g.Clear(Clr.Argb(12, 8, 8));
+                g.Clear(C.Bg);
                 g.DrawImageUnscaled(scene.BackBitmap, -b.X, SceneTop - b.Y);
                 g.DrawImageUnscaled(scene.FrontBitmap, -b.X, SceneTop - b.Y);
                 // Inside this lambda, st is the saved graphics state and not the launcher state.
@@ -1134,7 +1134,7 @@ namespace R2LauncherDemo {
         private void FillBottomBar(Graphics g) {
             Rectangle bar = new Rectangle(0, HeroBottom, W, H - HeroBottom);
             if (!scene.UsingImage) {
-                using (SolidBrush b = new SolidBrush(Clr.Argb(12, 8, 8))) g.FillRectangle(b, bar);
+                using (SolidBrush b = new SolidBrush(C.Bg)) g.FillRectangle(b, bar);
                 return;
             }
             using (LinearGradientBrush lg = new LinearGradientBrush(new Rectangle(0, HeroBottom, W, 10), Color.Black, Color.Black, 0f)) {
@@ -1168,14 +1168,14 @@ namespace R2LauncherDemo {
                 : st == St.Checking ? L.S("version", FromVer)
                 : st == St.Downloading || st == St.Verifying || st == St.UpdateFailed ? L.S("versionUp", FromVer, ToVer)
                 : L.S("version", ToVer);
-            C.TextS(g, ver, L.F(7.5f), Clr.Argb(150, 196, 184, 168), new RectangleF(start.Left, start.Bottom + 1, start.Width, 14), StringAlignment.Center, StringAlignment.Center);
+            C.TextS(g, ver, L.F(7.5f), Clr.Argb(150, C.Soft), new RectangleF(start.Left, start.Bottom + 1, start.Width, 14), StringAlignment.Center, StringAlignment.Center);
         }
 
         private void DrawTitleBar(Graphics g) {
             int barA = scene.UsingImage ? 150 : 255;
             using (LinearGradientBrush lg = new LinearGradientBrush(new Rectangle(0, 0, W, TitleH), Clr.Argb(barA, 22, 14, 13), Clr.Argb(barA, 10, 7, 7), 90f))
                 g.FillRectangle(lg, 0, 0, W, TitleH);
-            using (Pen ln = new Pen(Clr.Argb(60, 222, 176, 92))) g.DrawLine(ln, 0, TitleH - 1, W, TitleH - 1);
+            using (Pen ln = new Pen(Clr.Argb(60, C.Gold))) g.DrawLine(ln, 0, TitleH - 1, W, TitleH - 1);
 
             if (LogoSmall == null) {
                 RectangleF logo = new RectangleF(16, 8, 28, 28);
@@ -1222,7 +1222,7 @@ namespace R2LauncherDemo {
             Rectangle dr = new Rectangle(x, 9, dw, 26);
             if (!Live) HotButton(g, dr, "demo", () => demoMenu.Show(this, new Point(dr.X, dr.Bottom + 4)), (gg, r, hov) => {
                 using (GraphicsPath rp = C.Round(r, 4f)) {
-                    using (SolidBrush b = new SolidBrush(hov ? Clr.Argb(40, 96, 156, 230) : Clr.Argb(22, 96, 156, 230))) gg.FillPath(b, rp);
+                    using (SolidBrush b = new SolidBrush(hov ? Clr.Argb(40, C.Blue) : Clr.Argb(22, C.Blue))) gg.FillPath(b, rp);
                     using (Pen p = new Pen(Clr.Argb(hov ? 200 : 120, C.Blue))) gg.DrawPath(p, rp);
                 }
                 C.Text(gg, demo, df, hov ? Color.White : C.Blue, r, StringAlignment.Center, StringAlignment.Center);
@@ -1238,7 +1238,7 @@ namespace R2LauncherDemo {
                 Rectangle lr = new Rectangle(x, 9, lw, 26);
                 HotButton(g, lr, "lang", () => ShowLangMenu(lr), (gg, r, hov) => {
                     using (GraphicsPath rp = C.Round(r, 4f)) {
-                        using (SolidBrush b = new SolidBrush(hov ? Clr.Argb(60, 222, 176, 92) : Clr.Argb(28, 222, 176, 92))) gg.FillPath(b, rp);
+                        using (SolidBrush b = new SolidBrush(hov ? Clr.Argb(60, C.Gold) : Clr.Argb(28, C.Gold))) gg.FillPath(b, rp);
                         using (Pen p = new Pen(Clr.Argb(hov ? 200 : 110, C.Gold))) gg.DrawPath(p, rp);
                     }
                     float gx = r.X + 14, gy = r.Y + r.Height / 2f;
@@ -1296,9 +1296,9 @@ namespace R2LauncherDemo {
                 float ty = st == St.Maintenance ? logoY + 52 : logoY + 60;
                 DrawTitle(g, L.S("heroTitle"), new PointF(40, ty));
                 float dy = ty + 58;
-                using (LinearGradientBrush lg = new LinearGradientBrush(new RectangleF(40, dy, 220, 2), C.Gold, Clr.Argb(0, 222, 176, 92), 0f)) g.FillRectangle(lg, 40, dy, 220, 1.5f);
+                using (LinearGradientBrush lg = new LinearGradientBrush(new RectangleF(40, dy, 220, 2), C.Gold, Clr.Argb(0, C.Gold), 0f)) g.FillRectangle(lg, 40, dy, 220, 1.5f);
                 using (SolidBrush b = new SolidBrush(C.GoldLight)) g.FillPolygon(b, new[] { new PointF(40, dy - 3), new PointF(44, dy + 0.75f), new PointF(40, dy + 4.5f), new PointF(36, dy + 0.75f) });
-                C.Text(g, L.S("heroSlogan"), L.F(10f), Clr.Argb(230, 236, 226, 210), new RectangleF(40, dy + 8, 520, 24), StringAlignment.Near, StringAlignment.Center);
+                C.Text(g, L.S("heroSlogan"), L.F(10f), Clr.Argb(230, C.Ink), new RectangleF(40, dy + 8, 520, 24), StringAlignment.Near, StringAlignment.Center);
             }
 
             if (!scene.UsingImage) {
@@ -1326,7 +1326,7 @@ namespace R2LauncherDemo {
                 using (Pen p = new Pen(Clr.Argb(220, 30, 16, 6), 4f) { LineJoin = LineJoin.Round }) g.DrawPath(p, gp);
                 using (LinearGradientBrush lg = new LinearGradientBrush(new RectangleF(bb.X, bb.Y - 1, bb.Width, bb.Height + 2), Color.Black, Color.Black, 90f)) {
                     lg.InterpolationColors = new ColorBlend {
-                        Colors = new[] { Clr.Argb(255, 252, 236), Clr.Argb(250, 214, 140), Clr.Argb(196, 132, 52), Clr.Argb(244, 196, 110) },
+                        Colors = new[] { Clr.Argb(255, 252, 236), C.GoldLight, C.GoldDark, Clr.Argb(244, 196, 110) },
                         Positions = new[] { 0f, 0.45f, 0.75f, 1f }
                     };
                     g.FillPath(lg, gp);
@@ -1361,9 +1361,9 @@ namespace R2LauncherDemo {
             Rectangle a = NoticeRect;
             using (GraphicsPath p = C.Round(a, 6f)) {
                 using (LinearGradientBrush lg = new LinearGradientBrush(a, Clr.Argb(170, 22, 12, 11), Clr.Argb(205, 8, 5, 5), 90f)) g.FillPath(lg, p);
-                using (Pen e = new Pen(Clr.Argb(70, 222, 176, 92))) g.DrawPath(e, p);
+                using (Pen e = new Pen(Clr.Argb(70, C.Gold))) g.DrawPath(e, p);
             }
-            Corners(g, new RectangleF(a.X - 3, a.Y - 3, a.Width + 6, a.Height + 6), Clr.Argb(200, 222, 176, 92), 12);
+            Corners(g, new RectangleF(a.X - 3, a.Y - 3, a.Width + 6, a.Height + 6), Clr.Argb(200, C.Gold), 12);
 
             using (SolidBrush b = new SolidBrush(C.Gold)) g.FillRectangle(b, a.X + 14, a.Y + 15, 3, 16);
             C.Text(g, L.S("notice"), L.F(11f, true), C.Ink, new RectangleF(a.X + 24, a.Y + 8, 200, 30), StringAlignment.Near, StringAlignment.Center);
@@ -1411,7 +1411,7 @@ namespace R2LauncherDemo {
             using (LinearGradientBrush lg = new LinearGradientBrush(new Rectangle(r.X, r.Y, r.Width, 3), C.GoldDark, C.GoldLight, 0f))
                 g.FillRectangle(lg, r.X + 8, r.Y, r.Width - 16, 2);
             Art.Glow(g, r.X + 40, r.Y - 30, r.Width - 80, 60, Clr.Argb(60, 255, 190, 110));
-            Corners(g, new RectangleF(r.X - 4, r.Y - 4, r.Width + 8, r.Height + 8), Clr.Argb(210, 222, 176, 92), 16);
+            Corners(g, new RectangleF(r.X - 4, r.Y - 4, r.Width + 8, r.Height + 8), Clr.Argb(210, C.Gold), 16);
 
             C.TextS(g, L.S("account"), L.F(9f, true), C.Soft, new RectangleF(670, 74, 200, 22), StringAlignment.Near, StringAlignment.Center);
             C.TextS(g, L.S("password"), L.F(9f, true), C.Soft, new RectangleF(670, 140, 200, 22), StringAlignment.Near, StringAlignment.Center);
@@ -1443,8 +1443,8 @@ namespace R2LauncherDemo {
 
         private void DrawBottom(Graphics g) {
             FillBottomBar(g);
-            using (LinearGradientBrush lg = new LinearGradientBrush(new Rectangle(0, HeroBottom, W, 2), Clr.Argb(0, 222, 176, 92), C.Gold, 0f)) {
-                lg.InterpolationColors = new ColorBlend { Colors = new[] { Clr.Argb(0, 222, 176, 92), Clr.Argb(200, 222, 176, 92), Clr.Argb(0, 222, 176, 92) }, Positions = new[] { 0f, .6f, 1f } };
+            using (LinearGradientBrush lg = new LinearGradientBrush(new Rectangle(0, HeroBottom, W, 2), Clr.Argb(0, C.Gold), C.Gold, 0f)) {
+                lg.InterpolationColors = new ColorBlend { Colors = new[] { Clr.Argb(0, C.Gold), Clr.Argb(200, C.Gold), Clr.Argb(0, C.Gold) }, Positions = new[] { 0f, .6f, 1f } };
                 g.FillRectangle(lg, 0, HeroBottom, W, 1);
             }
 
@@ -1601,7 +1601,7 @@ namespace R2LauncherDemo {
                 g.Clip = saved; saved.Dispose();
             }
             if (start.Skin == null)
-                Corners(g, new RectangleF(start.Left - 5, start.Top - 5, start.Width + 10, start.Height + 10), Clr.Argb(start.Enabled ? 220 : 90, 222, 176, 92), 10f);
+                Corners(g, new RectangleF(start.Left - 5, start.Top - 5, start.Width + 10, start.Height + 10), Clr.Argb(start.Enabled ? 220 : 90, C.Gold), 10f);
         }
 
         /// <summary>

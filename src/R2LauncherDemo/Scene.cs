@@ -186,7 +186,7 @@ namespace R2LauncherDemo {
                 using (LinearGradientBrush lb = new LinearGradientBrush(new RectangleF(0, 0, 640, 1),
                     Color.Black, Color.Black, 0f) {
                     InterpolationColors = new ColorBlend {
-                        Colors = new[] { Clr.Argb(0, 222, 176, 92), Clr.Argb(90, 222, 176, 92), Clr.Argb(0, 222, 176, 92) },
+                        Colors = new[] { Clr.Argb(0, C.Gold), Clr.Argb(90, C.Gold), Clr.Argb(0, C.Gold) },
                         Positions = new[] { 0.0f, 0.55f, 1.0f }
                     }
                 }) g.FillRectangle(lb, 0, h - 2, 640, 1);

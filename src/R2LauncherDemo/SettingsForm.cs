@@ -13,10 +13,7 @@ namespace R2LauncherDemo
     public bool CheckRequested;
     string note;
     bool closeHover;
-    /// <summary>
-    /// X 416 is FW minus 44, flush with the top-right corner.
-    /// </summary>
-    Rectangle closeRect = new Rectangle(416, 0, 44, 44);
+    Rectangle closeRect = new Rectangle(FW - 44, 0, 44, 44);
     const int FW = 460, FH = 470;
 
     [DllImport("user32.dll")]
