@@ -29,7 +29,7 @@ namespace R2LauncherDemo {
             { "tagInfo", "n4", "11-20" }
         };
 
-        private readonly System.Collections.Generic.List<R2Launcher.Core.Relay> relays = new System.Collections.Generic.List<R2Launcher.Core.Relay>();
+        private readonly List<R2Launcher.Core.Relay> relays = new List<R2Launcher.Core.Relay>();
         private readonly List<string[]> liveNews = new List<string[]>();
         private string FromVer = "2026.11.17";
         private string ToVer = "2026.12.01";
@@ -196,7 +196,7 @@ namespace R2LauncherDemo {
 
         public MainForm() {
             Text = "R2 Launcher (UI demo)";
-            try { Icon = System.Drawing.Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath); } catch { }
+            try { Icon = System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
             FormBorderStyle = FormBorderStyle.None;
             StartPosition = FormStartPosition.CenterScreen;
             ClientSize = new Size(W, H);
@@ -655,7 +655,7 @@ namespace R2LauncherDemo {
                     bool launched = clicked && (DateTime.Now - launchedAt).TotalSeconds > 3.5;
                     bool timeout = (DateTime.Now - started).TotalSeconds > 300;
                     bool failed = (st == St.UpdateFailed || st == St.NodesDown) && (DateTime.Now - started).TotalSeconds > 5 && !clicked;
-                    if (launched | timeout | failed) {
+                    if (launched || timeout || failed) {
                         t.Stop();
                         log.AppendLine("final state " + st + (timeout ? " TIMEOUT" : "") + (liveError != null ? " error=" + liveError : ""));
                         log.AppendLine("selected relay " + (nodes.Selected >= 0 && nodes.Selected < relays.Count ? relays[nodes.Selected].Id : "-"));
@@ -828,7 +828,7 @@ namespace R2LauncherDemo {
                 case St.Ready:
                     if (acc.Box.Text.Trim().Length == 0 || pwd.Box.Text.Length == 0) {
                         ShowToast(L.S("needLogin"));
-                        (acc.Box.Text.Trim().Length == 0 ? (Control)acc.Box : pwd.Box).Focus();
+                        (acc.Box.Text.Trim().Length == 0 ? acc.Box : pwd.Box).Focus();
                         break;
                     }
                     if (remember.Checked) saved[acc.Box.Text.Trim()] = rememberPwd.Checked ? pwd.Box.Text : null; else saved.Remove(acc.Box.Text.Trim());
@@ -946,7 +946,7 @@ namespace R2LauncherDemo {
             t.Tick += (s, e) => {
                 try {
                     if ((DateTime.Now - started).TotalSeconds >= seconds) { t.Stop(); Close(); return; }
-                    var items = new System.Collections.Generic.List<ToolStripMenuItem>();
+                    var items = new List<ToolStripMenuItem>();
                     foreach (ToolStripItem i in demoMenu.Items) { var m = i as ToolStripMenuItem; if (m != null) items.Add(m); }
                     // The About entry must stay the last menu item for this removal to skip it.
                     items.RemoveAt(items.Count - 1); // About
@@ -967,7 +967,7 @@ namespace R2LauncherDemo {
         /// </summary>
         private static void DrawGear(Graphics g, float cx, float cy, Color c) {
             using (GraphicsPath gp = new GraphicsPath()) {
-                var pts = new System.Collections.Generic.List<PointF>();
+                var pts = new List<PointF>();
                 for (int i = 0; i < 16; i++) {
                     double a = i * Math.PI / 8 - 0.25 * Math.PI / 8, b = i * Math.PI / 8 + 0.25 * Math.PI / 8;
                     float r = (i % 2 == 0) ? 9f : 6.6f;
@@ -1054,7 +1054,7 @@ namespace R2LauncherDemo {
                 string p; saved.TryGetValue(name, out p);
                 pwd.Box.Text = p ?? "";
                 remember.Checked = true; rememberPwd.Checked = p != null;
-                (p == null ? (Control)pwd.Box : acc.Box).Focus();
+                (p == null ? pwd.Box : acc.Box).Focus();
             };
             list.Removed += name => {
                 saved.Remove(name);
@@ -1077,7 +1077,7 @@ namespace R2LauncherDemo {
                 if (File.Exists(json)) {
                     // panel.json may set focus_x and focus_y (0–1, default 0.5), dim as an alpha
                     // value (default 150) and from_bg.
-                    var m = (System.Collections.Generic.Dictionary<string, object>)new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(File.ReadAllText(json));
+                    var m = (Dictionary<string, object>)new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(File.ReadAllText(json));
                     object v;
                     if (m.TryGetValue("focus_x", out v)) fx = Convert.ToDouble(v);
                     if (m.TryGetValue("focus_y", out v)) fy = Convert.ToDouble(v);
@@ -1246,7 +1246,6 @@ namespace R2LauncherDemo {
                     C.Text(gg, cur, f, hov ? C.GoldLight : C.Ink, new RectangleF(r.X + 24, r.Y, r.Width - 26, r.Height), StringAlignment.Center, StringAlignment.Center);
                 });
             }
-            x -= 2;
         }
 
         private void ShowLangMenu(Rectangle r) {
@@ -1278,10 +1277,9 @@ namespace R2LauncherDemo {
                 Rectangle bar = new Rectangle(0, TitleH, 640, 58);
                 using (LinearGradientBrush lg = new LinearGradientBrush(bar, Clr.Argb(225, 120, 76, 18), Clr.Argb(40, 120, 76, 18), 0f)) g.FillRectangle(lg, bar);
                 using (Pen p = new Pen(C.Warn)) g.DrawLine(p, 0, bar.Bottom, 640, bar.Bottom);
-                int x = 0;
-                DrawIcon(g, "warn", new RectangleF(22 + x, bar.Y + 17, 24, 24), C.GoldLight);
-                C.Text(g, L.S("stMaint", "12:00"), L.F(11.5f, true), Color.White, new RectangleF(56 + x, bar.Y + 6, 570 - x, 24), StringAlignment.Near, StringAlignment.Center);
-                C.Text(g, L.S("stMaintSub"), L.F(9f), Clr.Argb(250, 230, 200), new RectangleF(56 + x, bar.Y + 30, 570 - x, 20), StringAlignment.Near, StringAlignment.Center);
+                DrawIcon(g, "warn", new RectangleF(22, bar.Y + 17, 24, 24), C.GoldLight);
+                C.Text(g, L.S("stMaint", "12:00"), L.F(11.5f, true), Color.White, new RectangleF(56, bar.Y + 6, 570, 24), StringAlignment.Near, StringAlignment.Center);
+                C.Text(g, L.S("stMaintSub"), L.F(9f), Clr.Argb(250, 230, 200), new RectangleF(56, bar.Y + 30, 570, 20), StringAlignment.Near, StringAlignment.Center);
                 logoY = bar.Bottom + 14;
             }
 
@@ -1680,10 +1678,10 @@ namespace R2LauncherDemo {
         private bool CheckBlocked { get { return issues.Exists(i => i.Level == R2Launcher.Core.CheckLevel.Fail); } }
 
         /// <summary>跑一次自检，结果回到 UI 线程。</summary>
-        private void RunSelfCheck(string clientDir, System.Collections.Generic.List<string> missing, long needBytes) {
+        private void RunSelfCheck(string clientDir, List<string> missing, long needBytes) {
             var inp = new R2Launcher.Core.SelfCheckInput {
                 ClientDir = clientDir, Lang = L.Codes[L.Lang],
-                MissingFiles = missing ?? new System.Collections.Generic.List<string>(), NeedBytes = needBytes
+                MissingFiles = missing ?? new List<string>(), NeedBytes = needBytes
             };
             // 自检内部的异常经 Log.Error 写入日志
             R2Launcher.Core.SelfCheck.Log = s => Log.Error("selfcheck", new Exception(s));
@@ -1737,7 +1735,7 @@ namespace R2LauncherDemo {
 
         /// <summary>诊断包：系统/代码页/磁盘/配置/线路 → zip 到桌面</summary>
         public string MakeDiagnostics() {
-            var info = new System.Collections.Generic.Dictionary<string, string>();
+            var info = new Dictionary<string, string>();
             info["time"] = DateTime.Now.ToString("s");
             info["launcher"] = typeof(MainForm).Assembly.GetName().Version.ToString();
             info["mode"] = Live ? "live" : "demo";

@@ -34,7 +34,7 @@ namespace R2LauncherDemo
 
             // --lang counts only as the first argument. An unknown code gives -1 from IndexOf,
             // which is clamped to language 0.
-            if (args.Length >= 1 && args[0] == "--lang" && args.Length >= 2)
+            if (args.Length >= 2 && args[0] == "--lang")
                 L.Lang = Math.Max(0, Array.IndexOf(L.Codes, args[1]));
             else
                 L.Lang = DefaultLang();

@@ -78,7 +78,7 @@ namespace R2LauncherDemo {
                     if (System.IO.File.Exists(sidecar)) {
                         // A sidecar whose top level is not a JSON object fails this cast. The
                         // catch below then logs it and falls back to the painted scene.
-                        var rows = (System.Collections.Generic.Dictionary<string, object>)new System.Web.Script.Serialization.JavaScriptSerializer()
+                        var rows = (Dictionary<string, object>)new System.Web.Script.Serialization.JavaScriptSerializer()
                             .DeserializeObject(System.IO.File.ReadAllText(sidecar));
                         object v;
                         if (rows.TryGetValue("zoom", out v)) zoom = Convert.ToDouble(v);

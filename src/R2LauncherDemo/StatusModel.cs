@@ -1,6 +1,3 @@
-using System.Drawing.Drawing2D;
-using System.Windows.Forms;
-
 namespace R2LauncherDemo {
     enum St { Checking, Downloading, Verifying, Ready, Maintenance, NodesDown, UpdateFailed, Launching, InstallChoose, InstallDownloading, InstallExtracting }
     enum PingMode { Normal, RegionDown, AllDown }
